@@ -222,9 +222,8 @@ namespace ToolDemo
 			 * O K A Y
 			 * F A I L <length of errMsg> <errMsg>
 			 *
-			 * Not entirely sure what the binary representation of
-			 * "<length of errMsg>" is.  Currently assuming it's a
-			 * two-byte, network-byte-ordered value.
+			 * "<length of errMsg>" is four hex digits in ASCII, the same
+			 * format that formRequest writes.
 			 */
             AdbResponse resp = new AdbResponse();
             byte[] reply = new byte[4];
@@ -256,12 +255,12 @@ namespace ToolDemo
                     return resp;
                 }
 
-                String lenStr = BitConverter.ToString(lenBuf);
+                String lenStr = Encoding.ASCII.GetString(lenBuf);
 
                 int len;
                 try
                 {
-                    len = Convert.ToInt16(lenStr);
+                    len = Convert.ToInt32(lenStr, 16);
                 }
                 catch (Exception nfe)
                 {
@@ -282,7 +281,7 @@ namespace ToolDemo
                     return resp; // return what we have
                 }
 
-                resp.message = BitConverter.ToString(msg);
+                resp.message = Encoding.ASCII.GetString(msg);
                 Console.WriteLine("ddms", "Got reply '" + Convert.ToBase64String(reply)
 							+ "', diag='" + resp.message + "'");
             }
