@@ -5,6 +5,7 @@ using System.Threading;
 using System.Net;
 using System.Text;
 using System.Windows.Forms;
+using System.Drawing;
 using System.Drawing.Imaging;
 
 namespace ToolDemo
@@ -83,7 +84,8 @@ namespace ToolDemo
             if (!out_response.okay)
                 return false;
 
-            return true;
+            s.Send(shellrequest);
+            return readAdbResponse(s, false).okay;
         }
 
         /**
@@ -115,11 +117,23 @@ namespace ToolDemo
             s.Close();
         }
 
-        public void ScreenCapture()
-        { 
+        public Bitmap ScreenCapture()
+        {
+            // Each pixel of the legacy framebuffer is 16-bit little-endian RGB565.
+            byte[] data = getFrameBuffer();
+            Bitmap bitmap = new Bitmap(width, hight);
+            for (int y = 0; y < hight; y++)
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    int pixel = BitConverter.ToUInt16(data, (y * width + x) * 2);
+                    bitmap.SetPixel(x, y, Color.FromArgb((pixel >> 11) * 255 / 31, (pixel >> 5 & 63) * 255 / 63, (pixel & 31) * 255 / 31));
+                }
+            }
+            return bitmap;
         }
 
-        public void getFrameBuffer()
+        public byte[] getFrameBuffer()
         {
             //1-1 send ScreenCapture request
             byte[] shellrequest, devrequest, response;
@@ -183,9 +197,10 @@ namespace ToolDemo
             Thread.Sleep(1000);
             // The buffer length comes straight from the size field of the header just read.
             response = new byte[size];
-            while (true)
+            int read = 0;
+            while (read < size)
             {
-                int count = s.Receive(response);
+                int count = s.Receive(response, read, size - read, SocketFlags.None);
                 if (count < 0)
                     break;
                 if (count == 0)
@@ -200,9 +215,11 @@ namespace ToolDemo
                     }
                     break;
                 }
+                read += count;
             }
 
             s.Close();
+            return response;
         }
 
         /// <summary>
