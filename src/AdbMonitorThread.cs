@@ -82,10 +82,15 @@ namespace ToolDemo
             // Passing false means an OKAY reply consumes only its 4 status bytes.
             AdbResponse out_response = readAdbResponse(s, false);
             if (!out_response.okay)
+            {
+                s.Close();
                 return false;
+            }
 
             s.Send(shellrequest);
-            return readAdbResponse(s, false).okay;
+            out_response = readAdbResponse(s, false);
+            s.Close();
+            return out_response.okay;
         }
 
         /**
@@ -108,7 +113,10 @@ namespace ToolDemo
             s.Send(devrequest);
             AdbResponse out_response = readAdbResponse(s, false);
             if (!out_response.okay)
+            {
+                s.Close();
                 throw new IOException("device () request rejected: " + out_response.message);
+            }
 
             // The command goes out without a service prefix, so the caller must supply one such as
             // "shell:". The socket is closed without reading any reply.
@@ -148,25 +156,30 @@ namespace ToolDemo
             s.Send(devrequest);
             AdbResponse out_response = readAdbResponse(s, false);
             if (!out_response.okay)
+            {
+                s.Close();
                 throw new IOException("device () request rejected: " + out_response.message);
+            }
 
             s.Send(shellrequest);
             //2 Read data
             out_response = readAdbResponse(s, false);
             if (!out_response.ioSuccess || !out_response.okay)
             {
-                Console.WriteLine("ddms", "ADB rejected shell command (): " + out_response.message);
+                Console.WriteLine("ddms: " + "ADB rejected shell command (): " + out_response.message);
+                s.Close();
                 throw new IOException("sad result from adb: " + out_response.message);
             }
 
             //3 receive screen capture protocol 
             response = new byte[16];
             byte[] request = new byte[1];
+            int read = 0;
             while (true)
             {
                 // The header is 16 bytes, read as four Int32 values in machine byte order:
                 // version, size, width, height.
-                int count = s.Receive(response);
+                int count = s.Receive(response, read, 16 - read, SocketFlags.None);
                 if (count < 0)
                     break;
                 if (count == 0)
@@ -182,6 +195,9 @@ namespace ToolDemo
                     }
                     break;
                 }
+                read += count;
+                if (read < 16)
+                    continue;
 
                 LogStr = Encoding.ASCII.GetString(response);
 
@@ -197,7 +213,7 @@ namespace ToolDemo
             Thread.Sleep(1000);
             // The buffer length comes straight from the size field of the header just read.
             response = new byte[size];
-            int read = 0;
+            read = 0;
             while (read < size)
             {
                 int count = s.Receive(response, read, size - read, SocketFlags.None);
@@ -268,7 +284,7 @@ namespace ToolDemo
                 byte[] lenBuf = new byte[4];
                 if ((chan.Receive(lenBuf) == 0))
                 {
-                    Console.WriteLine("ddms", "Expected diagnostic string not found");
+                    Console.WriteLine("ddms: " + "Expected diagnostic string not found");
                     return resp;
                 }
 
@@ -281,10 +297,10 @@ namespace ToolDemo
                 }
                 catch (Exception nfe)
                 {
-                    Console.WriteLine("ddms", "Expected digits, got '" + lenStr
+                    Console.WriteLine("ddms: " + "Expected digits, got '" + lenStr
                             + "': " + lenBuf[0] + " " + lenBuf[1] + " "
                             + lenBuf[2] + " " + lenBuf[3]);
-                    Console.WriteLine("ddms", "reply was " + Convert.ToBase64String(reply));
+                    Console.WriteLine("ddms: " + "reply was " + Convert.ToBase64String(reply));
 
                     // The response is returned with okay false and an empty message.
                     return resp; // return what we have
@@ -293,13 +309,13 @@ namespace ToolDemo
                 byte[] msg = new byte[len];
                 if ((chan.Receive(msg) == 0))
                 {
-                    Console.WriteLine("ddms", "Failed reading diagnostic string, len=" + len);
+                    Console.WriteLine("ddms: " + "Failed reading diagnostic string, len=" + len);
 
                     return resp; // return what we have
                 }
 
                 resp.message = Encoding.ASCII.GetString(msg);
-                Console.WriteLine("ddms", "Got reply '" + Convert.ToBase64String(reply)
+                Console.WriteLine("ddms: " + "Got reply '" + Convert.ToBase64String(reply)
 							+ "', diag='" + resp.message + "'");
             }
 
