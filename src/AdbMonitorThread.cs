@@ -166,7 +166,7 @@ namespace ToolDemo
             out_response = readAdbResponse(s, false);
             if (!out_response.ioSuccess || !out_response.okay)
             {
-                Console.WriteLine("ddms: " + "ADB rejected shell command (): " + out_response.message);
+                Console.WriteLine("ddms: ADB rejected shell command (): " + out_response.message);
                 s.Close();
                 throw new IOException("sad result from adb: " + out_response.message);
             }
@@ -284,7 +284,7 @@ namespace ToolDemo
                 byte[] lenBuf = new byte[4];
                 if ((chan.Receive(lenBuf) == 0))
                 {
-                    Console.WriteLine("ddms: " + "Expected diagnostic string not found");
+                    Console.WriteLine("ddms: Expected diagnostic string not found");
                     return resp;
                 }
 
@@ -297,10 +297,10 @@ namespace ToolDemo
                 }
                 catch (Exception nfe)
                 {
-                    Console.WriteLine("ddms: " + "Expected digits, got '" + lenStr
+                    Console.WriteLine("ddms: Expected digits, got '" + lenStr
                             + "': " + lenBuf[0] + " " + lenBuf[1] + " "
                             + lenBuf[2] + " " + lenBuf[3]);
-                    Console.WriteLine("ddms: " + "reply was " + Convert.ToBase64String(reply));
+                    Console.WriteLine("ddms: reply was " + Convert.ToBase64String(reply));
 
                     // The response is returned with okay false and an empty message.
                     return resp; // return what we have
@@ -309,13 +309,13 @@ namespace ToolDemo
                 byte[] msg = new byte[len];
                 if ((chan.Receive(msg) == 0))
                 {
-                    Console.WriteLine("ddms: " + "Failed reading diagnostic string, len=" + len);
+                    Console.WriteLine("ddms: Failed reading diagnostic string, len=" + len);
 
                     return resp; // return what we have
                 }
 
                 resp.message = Encoding.ASCII.GetString(msg);
-                Console.WriteLine("ddms: " + "Got reply '" + Convert.ToBase64String(reply)
+                Console.WriteLine("ddms: Got reply '" + Convert.ToBase64String(reply)
 							+ "', diag='" + resp.message + "'");
             }
 
