@@ -105,8 +105,7 @@ namespace ToolDemo
             s.NoDelay = true;
             byte[] shellrequest, devrequest, response;
 
-            string strRqst = strCommand;
-            shellrequest = formRequest(strRqst);
+            shellrequest = formRequest(strCommand);
             devrequest = formRequest("host:transport:1234567890ABCDEF");
 
             Thread.Sleep(1000);
