@@ -70,7 +70,7 @@ namespace ToolDemo
             Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             s.Connect(iep);
             s.NoDelay = true;
-            byte[] shellrequest, devrequest, response;
+            byte[] shellrequest, devrequest;
             string strRqst = "shell:" + strCommand;
             shellrequest = formRequest(strRqst);
             // A transport request picks the device by serial for the rest of this connection. It
@@ -103,7 +103,7 @@ namespace ToolDemo
             Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             s.Connect(iep);
             s.NoDelay = true;
-            byte[] shellrequest, devrequest, response;
+            byte[] shellrequest, devrequest;
 
             shellrequest = formRequest(strCommand);
             devrequest = formRequest("host:transport:1234567890ABCDEF");
